@@ -1,0 +1,8 @@
+namespace ElriRia.SensorTerminal.Resources.Localization;
+
+/// <summary>
+/// Declares no members.
+/// </summary>
+public class AppResources
+{
+}
