@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Starts the stand-in servers (stubs/Servers) and the app through its Linux head (stubs/Host),
+# with the pairing and Google addresses pointed at the stand-ins. Extra arguments go to the head.
+set -euo pipefail
+cd "$(dirname "$0")"
+STUBS=${STUBS_URL:-http://127.0.0.1:5080}
+dotnet build stubs/Servers -v q -nologo
+dotnet build src -v q -nologo
+dotnet run --no-build --project stubs/Servers -- --urls "$STUBS" --data stubs/Servers/sample-data.json &
+trap 'kill $! 2>/dev/null' EXIT
+dotnet run --no-build --project src -- --pref ETerminal_ServerUrl="$STUBS" --pref Google_ServerUrl="$STUBS" "$@"
