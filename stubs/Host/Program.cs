@@ -52,7 +52,7 @@ public static class Program
         var baseUri = new Uri(urls.Split(';')[0].TrimEnd('/') + "/");
         var host = WebViewHost.Create(mauiApp.Services, baseUri, view);
         server.UseWebSockets();
-        server.Use((HttpContext context, RequestDelegate _) => host.ServeAsync(context));
+        server.Use((HttpContext context, RequestDelegate _) => host.ServeAsync(context, server.Lifetime.ApplicationStopping));
 
         await server.StartAsync();
         Console.WriteLine($"Open the app: chromium --app={baseUri}");

@@ -68,13 +68,14 @@ public sealed class WebViewHost : WebViewManager
     }
 
     /// <summary>
-    /// A WebSocket request is the page's message channel; any other request is static content.
+    /// A WebSocket request is the page's message channel (closed when the head stops); any other
+    /// request is static content.
     /// </summary>
-    public async Task ServeAsync(HttpContext context)
+    public async Task ServeAsync(HttpContext context, CancellationToken stopping)
     {
         if (context.WebSockets.IsWebSocketRequest)
         {
-            await AttachAsync(context);
+            await AttachAsync(context, stopping);
             return;
         }
 
@@ -102,8 +103,9 @@ public sealed class WebViewHost : WebViewManager
     /// <summary>
     /// One page at a time: a new page (a reload) takes the channel over from the previous one.
     /// </summary>
-    private async Task AttachAsync(HttpContext context)
+    private async Task AttachAsync(HttpContext context, CancellationToken stopping)
     {
+        using var closing = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, stopping);
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         var page = Channel.CreateUnbounded<string>();
         Interlocked.Exchange(ref _page, page)?.Writer.TryComplete();
@@ -116,7 +118,7 @@ public sealed class WebViewHost : WebViewManager
             var message = new MemoryStream();
             while (true)
             {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted);
+                var received = await socket.ReceiveAsync(buffer, closing.Token);
                 if (received.MessageType == WebSocketMessageType.Close || _page != page) break;
                 message.Write(buffer, 0, received.Count);
                 if (!received.EndOfMessage) continue;
