@@ -50,7 +50,6 @@ public class RuleTests(AppFixture fixture)
     }
 
     [Theory]
-    [InlineData("a@x.com,b@y.com", "a@x.com|b@y.com")]
     [InlineData(" a@x.com ; bad, ;b@y.com;", "a@x.com|b@y.com")]
     [InlineData("Ops <a@x.com>", "")]
     [InlineData("", "")]

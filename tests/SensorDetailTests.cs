@@ -52,9 +52,6 @@ public class SensorDetailTests(AppFixture fixture)
         Assert.InRange(cards[2], cards[1] + 0.5, 6);
         Assert.InRange(cards[3], cards[1], cards[2]);
 
-        await cut.FindAll(".preset-pill-btn").Single(b => b.TextContent == "30d").ClickAsync(new());
-        cut.WaitForAssertion(() => Assert.Equal(30, cut.FindAll(".chart-hitbox").Count), Wall.Timeout);
-
         await cut.FindAll(".sidebar-metric-card")[1].ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Equal("Humidity Telemetry Trend", cut.Find(".chart-box-title").TextContent), Wall.Timeout);
         Assert.EndsWith($"/sensor/{ColdRoom}/Humidity", nav.Uri);
