@@ -8,14 +8,14 @@ using ElriRia.SensorTerminal.Services;
 namespace ElriRia.SensorTerminal.Tests;
 
 /// <summary>
-/// Job 5: status changes mailed through the Gmail API (after a real Google connect against the
+/// E-mail alerts: status changes mailed through the Gmail API (after a real Google connect against the
 /// stand-in) or through SMTP (Debian's aiosmtpd), by scope and cooldown.
 /// </summary>
 [Collection("app")]
 public class EmailAlertTests(AppFixture fixture)
 {
     [Theory]
-    [InlineData("all", new[] { "Cold Room 2 (Produce)", "Kitchen Hot Zone", "Loading Dock" })]
+    [InlineData("all", new[] { "Cold Room 2 (Produce)", "Kitchen Hot Zone", "Loading Dock", "Storeroom (new)" })]
     [InlineData("my", new[] { "Kitchen Hot Zone", "Loading Dock" })] // Cold Room 2 is napat's
     public async Task Status_changes_mail_alerts_through_gmail_for_the_sensors_in_scope(string scope, string[] expected)
     {

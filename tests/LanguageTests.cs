@@ -7,7 +7,7 @@ using ElriRia.SensorTerminal.Services;
 namespace ElriRia.SensorTerminal.Tests;
 
 /// <summary>
-/// Job 10: the TH / EN switch, kept across a restart, and every key the pages read present in
+/// The language switch: TH / EN, kept across a restart, and every key the pages read present in
 /// both resource files.
 /// </summary>
 [Collection("app")]

@@ -1,13 +1,19 @@
 using ElriRia.SensorTerminal.Components.Pages.Auth;
 using ElriRia.SensorTerminal.Models;
 using ElriRia.SensorTerminal.Services;
+using ElriRia.SensorTerminal.Host;
 using Microsoft.JSInterop;
 using Microsoft.JSInterop.Infrastructure;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using WinRT.Interop;
 
 namespace ElriRia.SensorTerminal.Tests;
 
 /// <summary>
-/// Jobs 8 (licence and trial), 9 (pending approval) and 17 (heartbeat, F11). The pairing stand-in
+/// The licence and trial, pending approval, the heartbeat and the F11 fullscreen key. The pairing stand-in
 /// refuses every code, so no test here gets past the licence check.
 /// </summary>
 [Collection("app")]
@@ -112,12 +118,21 @@ public class LicenceTests(AppFixture fixture)
     }
 
     [Fact]
-    public void F11_reaches_the_window_service_through_its_js_entry_point()
+    public void F11_flips_the_app_window_to_the_fullscreen_presenter_and_back()
     {
         using var app = fixture.NewApp();
         Assert.Same(app.Services.GetRequiredService<WindowService>(), WindowService.Instance);
+        var context = new MauiContext(app.Services);
+        var window = (Window)app.Services.GetRequiredService<IApplication>().CreateWindow(new ActivationState(context));
+        window.Handler = new HeadWindowHandler(context);
+        var appWindow = AppWindow.GetFromWindowId(Win32Interop.GetWindowIdFromWindow(
+            WindowNative.GetWindowHandle(window.Handler.PlatformView!)));
         var call = new DotNetInvocationInfo("ElriRia.SensorTerminal", "ToggleFullscreenFromJS", 0, null);
-        Assert.Null(DotNetDispatcher.Invoke(new NoPage(), call, "[]"));
+
+        DotNetDispatcher.Invoke(new NoPage(), call, "[]");
+        Assert.Equal(AppWindowPresenterKind.FullScreen, appWindow.Presenter.Kind);
+        DotNetDispatcher.Invoke(new NoPage(), call, "[]");
+        Assert.Equal(AppWindowPresenterKind.Default, appWindow.Presenter.Kind);
     }
 
     /// <summary>A JS runtime with no page behind it: DotNetDispatcher needs one to dispatch a call.</summary>

@@ -7,13 +7,15 @@ using ElriRia.SensorTerminal.StandIns;
 namespace ElriRia.SensorTerminal.Tests;
 
 /// <summary>
-/// Jobs 12 to 16: the sensor detail page and its tabs, against the telemetry stand-in.
+/// The sensor detail page and its tabs, against the telemetry stand-in.
 /// </summary>
 [Collection("app")]
 public class SensorDetailTests(AppFixture fixture)
 {
     private static readonly Guid ColdRoom = Guid.Parse("5e000000-0000-4000-8000-000000000002");   // 30 days of history
     private static readonly Guid LoadingDock = Guid.Parse("5e000000-0000-4000-8000-000000000007"); // silent: fixed history
+    private static readonly Guid MeetingRoom = Guid.Parse("5e000000-0000-4000-8000-000000000005"); // air quality: CO₂ among others
+    private static readonly Guid Storeroom = Guid.Parse("5e000000-0000-4000-8000-000000000009");   // no reading yet
 
     private static IRenderedComponent<SensorDetail> Open(BunitContext ctx, Guid id)
     {
@@ -72,6 +74,30 @@ public class SensorDetailTests(AppFixture fixture)
         Assert.Contains("Sensor not found", cut.Markup);
         await cut.Find(".touch-btn.btn-primary").ClickAsync(new());
         Assert.Equal(nav.BaseUri, nav.Uri);
+    }
+
+    [Fact]
+    public async Task A_sensor_without_readings_opens_its_page_with_the_empty_chart()
+    {
+        using var app = await fixture.SignedInAppAsync();
+        using var ctx = AppFixture.Context(app);
+        var cut = Open(ctx, Storeroom);
+
+        Assert.Contains("Storeroom (new)", cut.Markup);
+        Assert.Empty(cut.FindAll(".sidebar-metric-card"));
+        Assert.Contains("records available for selected period", cut.Find(".chart-empty-state").TextContent);
+    }
+
+    [Fact]
+    public async Task A_route_metric_key_in_other_case_opens_that_metric()
+    {
+        using var app = await fixture.SignedInAppAsync();
+        using var ctx = AppFixture.Context(app);
+        var cut = ctx.Render<SensorDetail>(p => p.Add(x => x.SensorId, MeetingRoom).Add(x => x.MetricKey, "co2"));
+
+        cut.WaitForAssertion(() => Assert.Equal("CO₂ Telemetry Trend", cut.Find(".chart-box-title").TextContent), Wall.Timeout);
+        Assert.Equal("CO₂", cut.Find(".sidebar-metric-card.active .metric-name").TextContent);
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".chart-hitbox")), Wall.Timeout);
     }
 
     [Fact]

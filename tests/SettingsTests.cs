@@ -6,7 +6,7 @@ using ElriRia.SensorTerminal.Services;
 namespace ElriRia.SensorTerminal.Tests;
 
 /// <summary>
-/// Jobs 6 (e-mail settings tab), 7 (settings dialog) and 11 (profile menu).
+/// The e-mail settings tab, the settings dialog and the profile menu.
 /// </summary>
 [Collection("app")]
 public class SettingsTests(AppFixture fixture)

@@ -7,7 +7,7 @@ using ElriRia.SensorTerminal.Components.Pages.Home;
 namespace ElriRia.SensorTerminal.Tests;
 
 /// <summary>
-/// Jobs 1 to 4: sign-in, the sensor wall, its filters and the notifications, through the pages.
+/// Sign-in, the sensor wall, its filters and the notifications, through the pages.
 /// </summary>
 [Collection("app")]
 public class SignInAndWallTests(AppFixture fixture)
@@ -26,7 +26,7 @@ public class SignInAndWallTests(AppFixture fixture)
 
         SignIn(cut, fixture.ServerUrl, AppFixture.Password);
 
-        cut.WaitForAssertion(() => Assert.Equal(8, cut.FindAll(".elriria-card").Count), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(9, cut.FindAll(".elriria-card").Count), Wait);
         Assert.Equal("/", Path(nav));
         var logo = Preferences.Get("CachedCustomLogo", "");
         Assert.StartsWith("data:image/png;base64,", logo);
@@ -102,7 +102,7 @@ public class SignInAndWallTests(AppFixture fixture)
         Assert.Equal(["Kitchen Hot Zone"], Names(cut));
 
         await cut.Find(".popover-reset-btn").ClickAsync(new());
-        Assert.Equal(8, Names(cut).Count);
+        Assert.Equal(9, Names(cut).Count);
     }
 
     [Fact]
@@ -174,7 +174,7 @@ public class SignInAndWallTests(AppFixture fixture)
 
     private static Dictionary<string, IElement> WaitForCards(IRenderedComponent<Home> cut)
     {
-        cut.WaitForAssertion(() => Assert.Equal(8, cut.FindAll(".elriria-card").Count), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(9, cut.FindAll(".elriria-card").Count), Wait);
         return Cards(cut);
     }
 

@@ -1,5 +1,6 @@
-// Stand-in for MAUI's platform ApplicationHandler on a system MAUI does not support: no platform
-// application exists, so the handler only carries the MauiContext and stops the head on "Terminate".
+// Stand-in for MAUI's platform ApplicationHandler and WindowHandler on a system MAUI does not support:
+// no platform application exists, so the application handler only carries the MauiContext and stops
+// the head on "Terminate"; the window handler's platform view is the stand-in WinUI window.
 using Microsoft.Maui.Handlers;
 
 namespace ElriRia.SensorTerminal.Host;
@@ -22,4 +23,15 @@ public class HeadApplicationHandler : ElementHandler<IApplication, object>
     }
 
     protected override object CreatePlatformElement() => new();
+}
+
+public class HeadWindowHandler : ElementHandler<IWindow, Microsoft.UI.Xaml.Window>
+{
+    public HeadWindowHandler(IMauiContext context)
+        : base(new PropertyMapper<IWindow, HeadWindowHandler>())
+    {
+        SetMauiContext(context);
+    }
+
+    protected override Microsoft.UI.Xaml.Window CreatePlatformElement() => new();
 }

@@ -12,6 +12,10 @@ namespace ElriRia.SensorTerminal.Host;
 
 public static class Program
 {
+    // The settings that point the app at this machine's stand-ins and store its e-mail settings; the
+    // licence and trial state are never set from the command line.
+    private static readonly string[] SettableKeys = ["ETerminal_ServerUrl", "Google_ServerUrl", "ElriRia_EmailAlertSettings_v1"];
+
     public static async Task Main(string[] args)
     {
         var urls = "http://127.0.0.1:5000";
@@ -33,7 +37,13 @@ public static class Program
         foreach (var pair in preferences)
         {
             var at = pair.IndexOf('=');
-            Preferences.Set(pair[..at], pair[(at + 1)..]);
+            var key = at > 0 ? pair[..at] : pair;
+            if (!SettableKeys.Contains(key))
+            {
+                Console.WriteLine($"--pref {key}: not written; --pref takes only {string.Join(", ", SettableKeys)}.");
+                continue;
+            }
+            Preferences.Set(key, pair[(at + 1)..]);
         }
 
         var mauiApp = MauiProgram.CreateMauiApp();
@@ -43,9 +53,11 @@ public static class Program
         builder.WebHost.UseUrls(urls);
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var server = builder.Build();
-        app.Handler = new HeadApplicationHandler(new MauiContext(mauiApp.Services), server.Lifetime.StopApplication);
+        var context = new MauiContext(mauiApp.Services);
+        app.Handler = new HeadApplicationHandler(context, server.Lifetime.StopApplication);
 
-        var window = (Window)app.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
+        var window = (Window)app.CreateWindow(new ActivationState(context));
+        window.Handler = new HeadWindowHandler(context);
         var view = (window.Page as ContentPage)?.Content as BlazorWebView
             ?? throw new InvalidOperationException("The app's window shows no BlazorWebView.");
 

@@ -1,5 +1,8 @@
-// Stand-in for the WinUI types that WindowService names, on a system MAUI does not support. No
-// native window exists here, so WindowService never gets a Microsoft.UI.Xaml.Window and returns early.
+// Stand-in for the WinUI types that WindowService names, on a system MAUI does not support. The head's
+// window handler gives the app's window one of these windows; it has no screen of its own here, so
+// SetPresenter keeps the presenter kind and prints the change on the head's console.
+
+using System.Runtime.CompilerServices;
 
 namespace Microsoft.UI.Xaml
 {
@@ -10,7 +13,7 @@ namespace WinRT.Interop
 {
     public static class WindowNative
     {
-        public static IntPtr GetWindowHandle(object target) => IntPtr.Zero;
+        public static IntPtr GetWindowHandle(object target) => RuntimeHelpers.GetHashCode(target);
     }
 }
 
@@ -51,6 +54,10 @@ namespace Microsoft.UI.Windowing
             }
         }
 
-        public void SetPresenter(AppWindowPresenterKind kind) => Presenter.Kind = kind;
+        public void SetPresenter(AppWindowPresenterKind kind)
+        {
+            Presenter.Kind = kind;
+            Console.WriteLine($"Window presenter: {kind}");
+        }
     }
 }

@@ -21,13 +21,12 @@ internal static class Google
         bool Authorized(HttpRequest r)
         {
             var auth = r.Headers.Authorization.ToString();
-            lock (store) return auth.StartsWith("Bearer ") && store.GoogleAccessTokens.TryGetValue(auth[7..].Trim(), out var exp) && exp > StandInStore.Now;
+            return auth.StartsWith("Bearer ") && long.TryParse(store.Verify("google-access", auth[7..].Trim()), out var exp) && exp > StandInStore.Now;
         }
         IResult Issue(string? refresh)
         {
-            var access = NewToken();
-            refresh ??= NewToken();
-            lock (store) { store.GoogleAccessTokens[access] = StandInStore.Now + 3600; store.GoogleRefreshTokens.Add(refresh); }
+            var access = store.Sign("google-access", (StandInStore.Now + 3600).ToString());
+            refresh ??= store.Sign("google-refresh", g.Account);
             return Results.Json(new { access_token = access, refresh_token = refresh, expires_in = 3600, token_type = "Bearer" });
         }
 
@@ -60,9 +59,7 @@ internal static class Google
                     return redirect == null ? Error(400, "invalid_grant", "Unknown, used or mismatched authorization code.") : Issue(null);
                 case "refresh_token":
                     var refresh = f["refresh_token"].ToString();
-                    bool known;
-                    lock (store) known = store.GoogleRefreshTokens.Contains(refresh);
-                    return known ? Issue(refresh) : Error(400, "invalid_grant", "Unknown refresh token.");
+                    return store.Verify("google-refresh", refresh) != null ? Issue(refresh) : Error(400, "invalid_grant", "Unknown refresh token.");
                 default:
                     return Error(400, "unsupported_grant_type", "Use authorization_code or refresh_token.");
             }

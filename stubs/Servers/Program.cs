@@ -13,16 +13,20 @@
 //       "series": [ { "metric", "base", "wave", "everySeconds", "hours", "untilSecondsAgo" } ],
 //       "readings": [ { "metric", "secondsAgo", "value" } ],
 //       "notes": [ { "title", "detail", "createdBy", "secondsAgo" } ] } ],
-//   "google": { "clientId", "clientSecret", "account": the e-mail of the signed-in account } }
+//   "google": { "clientId", "clientSecret", "account": the e-mail of the signed-in account },
+//   "tokenSecret": the key that signs the tokens the stand-ins issue, so a restarted stand-in still accepts them }
 // A series gives a reading every everySeconds (default 60) from `hours` (default 24) before the start:
 // base + wave * (sin(2πt/3600) + 0.3 sin(2πt/420)) / 1.3 at Unix time t, up to now (a live device) or,
 // with untilSecondsAgo, up to that long before the start (a device gone silent). "readings" are single
-// readings. A reading POSTed for a metric (contract 2) ends that metric's series, so posted values stay.
+// readings. A reading POSTed for a metric (the devices' side) ends that metric's series, so posted values stay.
 // Building config (sent as BuildingConfigJson, drawn into the floor-plan PNG); metres, origin at the
 // plan's top-left corner, x to the right, y down (the frame of the sensors' x/y):
 // { "width": 40, "height": 24,                                  plan size; the image spans it (20 px/m)
 //   "rooms": [ { "name", "x", "y", "w", "h", "height", "color": "#rrggbb" } ],   h = depth on the plan
 //   "walls": [ { "x1", "y1", "x2", "y2", "thickness", "height" } ] }
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace ElriRia.SensorTerminal.StandIns;
@@ -59,7 +63,7 @@ public static class StandInServers
 }
 
 public sealed record StandInData(EnterpriseData? Enterprise, int OfflineAfterSeconds, Dictionary<string, MetricData>? Metrics,
-    List<UserData> Users, List<LocationData> Locations, List<SensorData> Sensors, GoogleData Google);
+    List<UserData> Users, List<LocationData> Locations, List<SensorData> Sensors, GoogleData Google, string TokenSecret);
 public sealed record EnterpriseData(string? Name, string? LogoColor);
 public sealed record MetricData(string? Name, string? Unit, int Decimals = 1);
 public sealed record UserData(string UserName, string Password, string FullName, string? Email, string? PhoneNumber);
@@ -98,12 +102,9 @@ public sealed class StandInStore
     /// <summary>Time of the first posted reading per sensor and metric: that metric's series ends there.</summary>
     public Dictionary<(Guid, string), long> PostedFrom { get; } = new();
     public List<Note> Notes { get; } = new();
-    public Dictionary<string, string> TelemetryTokens { get; } = new();   // token -> user name
     public List<string> Notifications { get; } = new();                   // "values" JSON as posted
     public List<SentMail> SentMails { get; } = new();
     public Dictionary<string, string> GoogleCodes { get; } = new();       // code -> redirect_uri
-    public Dictionary<string, long> GoogleAccessTokens { get; } = new();  // token -> expiry (Unix s)
-    public HashSet<string> GoogleRefreshTokens { get; } = new();
 
     public StandInStore(StandInData data)
     {
@@ -118,6 +119,24 @@ public sealed class StandInStore
             }));
         }
     }
+
+    /// <summary>
+    /// A token of one kind that carries its value (a user name, an expiry), signed with the data file's
+    /// secret: Verify checks it without memory, so tokens outlive a restart as a real server's do.
+    /// </summary>
+    public string Sign(string kind, string value) =>
+        Signed(kind, Base64Url.EncodeToString(Encoding.UTF8.GetBytes(value)) + "." + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(12)));
+
+    /// <summary>The value a token of this kind carries, or null when this stand-in did not sign it as that kind.</summary>
+    public string? Verify(string kind, string? token)
+    {
+        var at = token?.LastIndexOf('.') ?? -1;
+        if (at < 0 || Signed(kind, token![..at]) != token) return null;
+        return Encoding.UTF8.GetString(Base64Url.DecodeFromChars(token.Split('.')[0]));
+    }
+
+    private string Signed(string kind, string body) =>
+        body + "." + Base64Url.EncodeToString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Data.TokenSecret), Encoding.UTF8.GetBytes(kind + "." + body)));
 
     public MetricData Metric(string key) =>
         Data.Metrics != null && Data.Metrics.TryGetValue(key, out var m) ? m : new MetricData(key, "");

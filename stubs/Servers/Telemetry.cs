@@ -1,7 +1,6 @@
 // Stand-in for the enterprise telemetry server: login, the /API paths SensorService calls (bearer
 // token), and the devices' side POST of a reading. Answers come from the data file and what is posted.
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace ElriRia.SensorTerminal.StandIns;
@@ -23,13 +22,12 @@ internal static class Telemetry
         {
             var user = store.Data.Users.FirstOrDefault(u => string.Equals(u.UserName, req.Username, StringComparison.OrdinalIgnoreCase) && u.Password == req.Password);
             if (user == null) return Results.Json(new { message = "Invalid username or password." }, statusCode: 401);
-            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-            lock (store) store.TelemetryTokens[token] = user.UserName;
+            var token = store.Sign("telemetry", user.UserName);
             Console.WriteLine($"[Telemetry] login {user.UserName}");
             return Results.Json(new { token, username = user.UserName, fullName = user.FullName, logo });
         });
 
-        // Devices' side (contract 2, no token): stores a reading at now.
+        // Devices' side (no token): stores a reading at now.
         app.MapPost("/API/Telemetry/Sensors/{id:guid}/Readings", (Guid id, ReadingRequest req) =>
         {
             if (Find(id) == null) return Results.NotFound(new { message = "Unknown sensor." });
@@ -42,8 +40,7 @@ internal static class Telemetry
         var api = app.MapGroup("/API").AddEndpointFilter(async (ctx, next) =>
         {
             var auth = ctx.HttpContext.Request.Headers.Authorization.ToString();
-            string? user = null;
-            lock (store) if (auth.StartsWith("Bearer ")) store.TelemetryTokens.TryGetValue(auth[7..].Trim(), out user);
+            var user = auth.StartsWith("Bearer ") ? store.Verify("telemetry", auth[7..].Trim()) : null;
             if (user == null) return Results.Json(new { message = "Missing or invalid token." }, statusCode: 401);
             ctx.HttpContext.Items["user"] = user;
             return await next(ctx);

@@ -688,13 +688,11 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             {
                 // Validate active metric is one available, else default
                 var tabs = sensor.GetAvailableMetricTabs();
-                // The route MetricKey is matched case-insensitively but stored as given.
-                // GetCurrentTab compares case-sensitively, so a differently cased key falls back
-                // to the first tab for display while history is still fetched with the key as
-                // given.
+                // The route MetricKey is matched case-insensitively, and the key of the tab that
+                // matched is stored.
                 activeMetricKey = string.IsNullOrEmpty(MetricKey) || !tabs.Any(t => t.Key.Equals(MetricKey, StringComparison.OrdinalIgnoreCase)) 
                     ? (tabs.FirstOrDefault()?.Key ?? "Temperature") 
-                    : MetricKey;
+                    : tabs.First(t => t.Key.Equals(MetricKey, StringComparison.OrdinalIgnoreCase)).Key;
 
                 // Loads the first history for the chosen metric. It must run after activeMetricKey
                 // is settled, because SelectPreset fetches with it.
@@ -806,9 +804,9 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
         {
             if (sensor == null) return new MetricTab();
             var tabs = sensor.GetAvailableMetricTabs();
-            // Falls back to the first tab when the key does not match. First() throws if the
-            // sensor offers no metric tabs at all.
-            return tabs.FirstOrDefault(t => t.Key == activeMetricKey) ?? tabs.First();
+            // Falls back to the first tab when the key does not match, and to an empty tab when
+            // the sensor offers no metric tabs at all.
+            return tabs.FirstOrDefault(t => t.Key == activeMetricKey) ?? tabs.FirstOrDefault() ?? new MetricTab();
         }
 
         private bool HasHistoryData()
@@ -899,11 +897,11 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
         {
             if (preset == "1h")
             {
-                // Groups by the "HH:mm" string, so minute buckets are ordered as text. A one-hour
-                // window that crosses midnight sorts 00:xx before 23:xx.
-                return raw.GroupBy(p => p.FormattedTime.ToString("HH:mm"))
+                // Groups by the minute's time, so a one-hour window that crosses midnight stays in
+                // time order; each bucket is labelled HH:mm.
+                return raw.GroupBy(p => p.FormattedTime.Date.AddHours(p.FormattedTime.Hour).AddMinutes(p.FormattedTime.Minute))
                     .OrderBy(g => g.Key)
-                    .Select(g => new AggregatedItem(g.Key, g.Average(p => p.Value)))
+                    .Select(g => new AggregatedItem(g.Key.ToString("HH:mm"), g.Average(p => p.Value)))
                     .ToList();
             }
             else if (daysRange <= 1)
