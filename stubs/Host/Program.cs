@@ -37,8 +37,8 @@ public static class Program
         foreach (var pair in preferences)
         {
             var at = pair.IndexOf('=');
-            var key = at > 0 ? pair[..at] : pair;
-            if (!SettableKeys.Contains(key))
+            var key = at < 0 ? pair : pair[..at];
+            if (at < 0 || !SettableKeys.Contains(key))
             {
                 Console.WriteLine($"--pref {key}: not written; --pref takes only {string.Join(", ", SettableKeys)}.");
                 continue;
