@@ -119,7 +119,7 @@ public class SensorDetailTests(AppFixture fixture)
         Assert.Equal("Timestamp,Sensor Name,Location,MAC Address,Metric,Value,Unit", lines[0]);
         Assert.Equal(loaded.Count, lines.Length - 1);
         var first = loaded[0];
-        Assert.Equal($"\"{first.FormattedTime:yyyy-MM-dd HH:mm:ss}\",\"Loading Dock\",\"Warehouse Cold Chain\",\"A4:C1:38:10:00:07\",\"Temperature\",{first.Value:F2},\"°C\"", lines[1]);
+        Assert.Equal($"\"{first.FormattedTime:yyyy-MM-dd HH:mm:ss}\",\"Loading Dock\",\"Warehouse \"\"Cold Chain\"\"\",\"A4:C1:38:10:00:07\",\"Temperature\",{first.Value:F2},\"°C\"", lines[1]);
     }
 
     [Fact]
@@ -142,11 +142,19 @@ public class SensorDetailTests(AppFixture fixture)
         await cut.Find(".drawer-switch input").ChangeAsync(new() { Value = false });
         Assert.Equal(false, ctx.JSInterop.VerifyInvoke("Sensor3DMap.toggle3D").Arguments[1]);
 
+        // Refresh inits the map once more, after the render that brings its container back.
+        await cut.Find("[title='Refresh Map']").ClickAsync(new());
+        await Eventually(() => Assert.Equal(2, ctx.JSInterop.Invocations["Sensor3DMap.init"].Count));
+        await Task.Delay(300);   // an init after the render waits 100 ms
+        ctx.JSInterop.VerifyInvoke("Sensor3DMap.init", 2);
+        Assert.NotNull(cut.Find($"#{init.Arguments[0]}"));
+
         var none = Open(ctx, AppFixture.NoMapSensor);
         await none.FindAll(".view-mode-seg-btn")[1].ClickAsync(new());
         none.WaitForAssertion(() => Assert.Contains("No 3D floor map assigned for this location.", none.Markup), Wall.Timeout);
         Assert.Contains("Location: HQ Lobby", none.Find(".sensor-mac-text").TextContent);
-        ctx.JSInterop.VerifyInvoke("Sensor3DMap.init", 1);
+        await Task.Delay(300);
+        ctx.JSInterop.VerifyInvoke("Sensor3DMap.init", 2);   // none for a location without a map
     }
 
     [Fact]

@@ -443,10 +443,10 @@ namespace ElriRia.SensorTerminal.Services
             {
                 if (el.TryGetProperty(n, out var v))
                 {
-                    // A numeric string is parsed with the current culture, so a decimal separator
-                    // that differs from the culture's may fail and fall through to the next name.
+                    // A numeric string is parsed as JSON writes numbers, with a dot decimal
+                    // separator, whatever the current culture.
                     if (v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetDouble(out double d)) return d;
-                    if (v.ValueKind == System.Text.Json.JsonValueKind.String && double.TryParse(v.GetString(), out d)) return d;
+                    if (v.ValueKind == System.Text.Json.JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.CultureInfo.InvariantCulture, out d)) return d;
                 }
             }
             return null;

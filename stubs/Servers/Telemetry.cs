@@ -71,8 +71,12 @@ internal static class Telemetry
         {
             var s = Find(id);
             var loc = store.Data.Locations.FirstOrDefault(l => l.Id == s?.Location);
-            if (s == null || loc?.Building is not { ValueKind: JsonValueKind.Object } building)
-                return Results.NotFound(new { message = "No floor map for this sensor's location." });
+            if (s == null || loc == null)
+                return Results.NotFound(new { message = "No location for this sensor." });
+            // A location without a building config has no floor map: its name and the sensor's
+            // position come back with an empty image URL and config.
+            if (loc.Building is not { ValueKind: JsonValueKind.Object } building)
+                return Results.Ok(new { MapImageUrl = "", LocationName = loc.Name, PositionX = s.X, PositionY = s.Y, BuildingConfigJson = "" });
             return Results.Ok(new
             {
                 MapImageUrl = $"/API/Telemetry/Locations/{loc.Id}/FloorPlan.png",

@@ -375,7 +375,7 @@ public class Home : ComponentBase, IDisposable
                 __builder.AddMarkupContent(235, "\r\n                                ");
                 __builder.OpenElement(236, "circle");
                 __builder.AddAttribute(237, "cx", "400");
-                __builder.AddAttribute(238, "cy", sparkline.LastY);
+                __builder.AddAttribute(238, "cy", sparkline.LastY.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 __builder.AddAttribute(239, "r", "3");
                 __builder.AddAttribute(240, "fill", GetSparklineColor(sensor));
                 __builder.CloseElement();
@@ -1037,7 +1037,7 @@ public class Home : ComponentBase, IDisposable
     {
         int count = histories.Count;
         var points = ComputeSparklinePoints(histories, count);
-        string line = "M " + string.Join(" L ", points.Select(p => $"{p.x:F1},{p.y:F1}"));
+        string line = "M " + string.Join(" L ", points.Select(p => FormattableString.Invariant($"{p.x:F1},{p.y:F1}")));
         string fill = line + " L 400,60 L 0,60 Z";
         return new SparklineData(line, fill, points.Last().y);
     }

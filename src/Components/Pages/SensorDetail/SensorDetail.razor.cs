@@ -7,6 +7,7 @@ using ElriRia.SensorTerminal.Resources.Localization;
 using ElriRia.SensorTerminal.Services;
 using ElriRia.SensorTerminal.Models;
 using System.Text;
+using System.Globalization;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -35,6 +36,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
         private string activeViewMode = "graph"; // Initial tab: Graph
         private List<SensorHistoryPoint> metricHistory = new();
         private bool isChartLoading = false;
+        private int historyRequest = 0;
         private bool isLoading = true;
 
         /// <summary>
@@ -525,7 +527,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             {
                 builder.OpenElement(304, "g");
                 builder.OpenElement(305, "text");
-                builder.AddAttribute(306, "x", label.X.ToString("F1"));
+                builder.AddAttribute(306, "x", label.X.ToString("F1", CultureInfo.InvariantCulture));
                 builder.AddAttribute(307, "y", "268");
                 builder.AddAttribute(308, "text-anchor", "middle");
                 builder.AddAttribute(309, "font-size", "11");
@@ -541,8 +543,8 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                 // Visible dot. The larger transparent circle after it is the touch and hover
                 // target, so it must stay on top of the dot.
                 builder.OpenElement(313, "circle");
-                builder.AddAttribute(314, "cx", pt.X.ToString("F1"));
-                builder.AddAttribute(315, "cy", pt.Y.ToString("F1"));
+                builder.AddAttribute(314, "cx", pt.X.ToString("F1", CultureInfo.InvariantCulture));
+                builder.AddAttribute(315, "cy", pt.Y.ToString("F1", CultureInfo.InvariantCulture));
                 builder.AddAttribute(316, "r", "4.5");
                 builder.AddAttribute(317, "fill", "var(--primary)");
                 builder.AddAttribute(318, "stroke", "white");
@@ -550,8 +552,8 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                 builder.CloseElement();
                 builder.AddMarkupContent(320, "\r\n                                        ");
                 builder.OpenElement(321, "circle");
-                builder.AddAttribute(322, "cx", pt.X.ToString("F1"));
-                builder.AddAttribute(323, "cy", pt.Y.ToString("F1"));
+                builder.AddAttribute(322, "cx", pt.X.ToString("F1", CultureInfo.InvariantCulture));
+                builder.AddAttribute(323, "cy", pt.Y.ToString("F1", CultureInfo.InvariantCulture));
                 builder.AddAttribute(324, "r", "14");
                 builder.AddAttribute(325, "fill", "transparent");
                 builder.AddAttribute(326, "class", "chart-hitbox");
@@ -574,12 +576,12 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             double lower = GetMinVal();
             double upper = GetMaxVal();
             // A flat series would give a zero span and five identical tick labels, so the range is
-            // widened by one unit each way. The lower bound is clamped at 0, so for a flat reading
-            // of 0.5 the ticks run 0 to 1.5.
+            // widened by one unit each way. A non-negative lower bound is clamped at 0, so for a
+            // flat reading of 0.5 the ticks run 0 to 1.5; a flat -5 runs -6 to -4.
             if (Math.Abs(upper - lower) < 0.01)
             {
                 upper = lower + 1;
-                lower = Math.Max(0, lower - 1);
+                lower = lower < 0 ? lower - 1 : Math.Max(0, lower - 1);
             }
             double span = upper - lower;
 
@@ -591,7 +593,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                 // need not line up exactly.
                 double lineY = 240 - step * 52.5;
                 double tickValue = lower + span * (step / 4.0);
-                string lineYText = lineY.ToString("F1");
+                string lineYText = lineY.ToString("F1", CultureInfo.InvariantCulture);
 
                 builder.OpenElement(274, "line");
                 builder.AddAttribute(275, "x1", "60");
@@ -606,7 +608,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                 builder.OpenElement(283, "g");
                 builder.OpenElement(284, "text");
                 builder.AddAttribute(285, "x", "50");
-                builder.AddAttribute(286, "y", (lineY + 4).ToString("F1"));
+                builder.AddAttribute(286, "y", (lineY + 4).ToString("F1", CultureInfo.InvariantCulture));
                 builder.AddAttribute(287, "text-anchor", "end");
                 builder.AddAttribute(288, "font-size", "11");
                 builder.AddAttribute(289, "font-weight", "600");
@@ -621,9 +623,9 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
         private void RenderHoverTooltip(RenderTreeBuilder builder, PageChartPoint point)
         {
             builder.OpenElement(329, "line");
-            builder.AddAttribute(330, "x1", point.X.ToString("F1"));
+            builder.AddAttribute(330, "x1", point.X.ToString("F1", CultureInfo.InvariantCulture));
             builder.AddAttribute(331, "y1", "20");
-            builder.AddAttribute(332, "x2", point.X.ToString("F1"));
+            builder.AddAttribute(332, "x2", point.X.ToString("F1", CultureInfo.InvariantCulture));
             builder.AddAttribute(333, "y2", "240");
             builder.AddAttribute(334, "stroke", "var(--primary)");
             builder.AddAttribute(335, "stroke-dasharray", "3,3");
@@ -631,8 +633,8 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             builder.CloseElement();
             builder.AddMarkupContent(337, "\r\n                                        ");
             builder.OpenElement(338, "circle");
-            builder.AddAttribute(339, "cx", point.X.ToString("F1"));
-            builder.AddAttribute(340, "cy", point.Y.ToString("F1"));
+            builder.AddAttribute(339, "cx", point.X.ToString("F1", CultureInfo.InvariantCulture));
+            builder.AddAttribute(340, "cy", point.Y.ToString("F1", CultureInfo.InvariantCulture));
             builder.AddAttribute(341, "r", "6.5");
             builder.AddAttribute(342, "fill", "var(--primary)");
             builder.AddAttribute(343, "stroke", "white");
@@ -647,7 +649,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             double boxY = Math.Max(point.Y - 45, 10);
 
             builder.OpenElement(345, "g");
-            builder.AddAttribute(346, "transform", "translate(" + boxX.ToString("F1") + ", " + boxY.ToString("F1") + ")");
+            builder.AddAttribute(346, "transform", "translate(" + boxX.ToString("F1", CultureInfo.InvariantCulture) + ", " + boxY.ToString("F1", CultureInfo.InvariantCulture) + ")");
             builder.AddMarkupContent(347, "<rect width=\"130\" height=\"34\" rx=\"6\" fill=\"var(--inverse-surface)\" opacity=\"0.92\"></rect>\r\n                                            ");
             builder.OpenElement(348, "text");
             builder.AddAttribute(349, "x", "65");
@@ -771,6 +773,9 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             isChartLoading = true;
             hoveredPoint = null;
             StateHasChanged();
+            // Only the latest request may store its result, so a slower earlier fetch for another
+            // metric or period cannot overwrite it.
+            int request = ++historyRequest;
 
             try
             {
@@ -785,7 +790,8 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                     ? DateTime.Now 
                     : toDate.Date.AddDays(1).AddSeconds(-1);
 
-                metricHistory = await SensorService.FetchSensorHistoryRangeAsync(SensorId, key, start, end);
+                var history = await SensorService.FetchSensorHistoryRangeAsync(SensorId, key, start, end);
+                if (request == historyRequest) metricHistory = history;
             }
             catch (Exception ex)
             {
@@ -885,7 +891,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             int count = timeSeries.Count;
             var points = ComputePageChartPoints(timeSeries, count);
 
-            string pathData = "M " + string.Join(" L ", points.Select(p => $"{p.X:F1},{p.Y:F1}"));
+            string pathData = "M " + string.Join(" L ", points.Select(p => FormattableString.Invariant($"{p.X:F1},{p.Y:F1}")));
             // Closes the line down to the baseline y 255 and back to x 50 so the gradient fills
             // the area under the curve. The line itself runs from x 50 to 880, so these corners
             // line up.
@@ -992,9 +998,10 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             sb.AppendLine("Timestamp,Sensor Name,Location,MAC Address,Metric,Value,Unit");
             foreach (var point in metricHistory)
             {
-                // Text fields are wrapped in quotes so that commas in names or locations do not
-                // split columns. The value is written unquoted with two decimals.
-                sb.AppendLine($"\"{point.FormattedTime:yyyy-MM-dd HH:mm:ss}\",\"{sensor.Name}\",\"{sensor.LocationName}\",\"{sensor.MacAddress}\",\"{tab.Name}\",{point.Value:F2},\"{tab.Unit}\"");
+                // Text fields are wrapped in quotes, with quotes inside them doubled, so that commas
+                // and quotes in names or locations do not split columns. The value is written
+                // unquoted with two decimals and a dot in every culture.
+                sb.AppendLine($"\"{point.FormattedTime:yyyy-MM-dd HH:mm:ss}\",\"{sensor.Name.Replace("\"", "\"\"")}\",\"{sensor.LocationName.Replace("\"", "\"\"")}\",\"{sensor.MacAddress}\",\"{tab.Name}\",{point.Value.ToString("F2", CultureInfo.InvariantCulture)},\"{tab.Unit}\"");
             }
 
             string fileName = $"{sensor.Name}_{tab.Name}_{fromDate:yyyyMMdd}_to_{toDate:yyyyMMdd}.csv";

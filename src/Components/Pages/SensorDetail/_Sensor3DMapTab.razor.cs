@@ -23,6 +23,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
         private bool isLoading = true;
         private SensorLocationMapModel? locationMapData;
         private bool shouldInitMap = false;
+        private Guid loadedSensorId;
         private bool is3DEnabled = true; // Default to 3D
         /// <summary>
         /// A fresh Guid per instance keeps the id unique, so two tabs on one page never share a map
@@ -221,9 +222,9 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
 
         protected override async Task OnParametersSetAsync()
         {
-            // Reloads only while no map data is held, so a later parameter change such as a new
-            // SensorId does not fetch again once data has loaded.
-            if (locationMapData == null)
+            // Reloads while no map data is held, or when a new SensorId arrives after data has
+            // loaded for another sensor.
+            if (locationMapData == null || loadedSensorId != SensorId)
             {
                 await LoadMapData();
             }
@@ -234,12 +235,14 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             // LoadMapData sets isLoading without requesting a render itself; the caller's
             // lifecycle or event handler renders afterwards.
             isLoading = true;
+            loadedSensorId = SensorId;
             try
             {
                 locationMapData = await SensorService.GetSensorLocationMapAsync(SensorId);
-                // Flags a JS init for the next render; OnAfterRenderAsync clears it so init runs
-                // once per successful load.
-                shouldInitMap = locationMapData != null;
+                // Flags a JS init for the next render when the map container will be rendered,
+                // i.e. there is a map or a building config; OnAfterRenderAsync clears it so init
+                // runs once per successful load.
+                shouldInitMap = locationMapData != null && (locationMapData.HasMap || !string.IsNullOrEmpty(locationMapData.BuildingConfigJson));
             }
             catch (Exception ex)
             {
@@ -272,13 +275,10 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
 
         private async Task RefreshMapData()
         {
+            // The spinner replaces the map container while loading, so init runs through the
+            // shouldInitMap flag that LoadMapData sets, after the render that brings the
+            // container back.
             await LoadMapData();
-            if (locationMapData != null)
-            {
-                // Calls init directly rather than via shouldInitMap, because LoadMapData also set
-                // that flag, so the render after this handler can run init once more.
-                await JS.InvokeVoidAsync("Sensor3DMap.init", mapContainerId, locationMapData, Sensor);
-            }
         }
 
         private async Task ResetPerspective()
