@@ -943,9 +943,8 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
         {
             var points = new List<PageChartPoint>();
             double minVal = items.Min(h => h.Value);
-            // Despite its name this holds the value range (max minus min), not the maximum, and is
-            // the divisor for the y scale.
-            double maxVal = items.Max(h => h.Value) - minVal;
+            // The value range (max minus min) is the divisor for the y scale.
+            double range = items.Max(h => h.Value) - minVal;
 
             for (int i = 0; i < count; i++)
             {
@@ -953,14 +952,14 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                 // the centre, x 465 (midpoint of 50..880). With n buckets the step is 830/(n-1),
                 // e.g. 5 buckets land at 50, 257.5, 465, 672.5, 880.
                 double currentX = count > 1 ? 50 + i * (830.0 / (count - 1)) : 465;
-                double valY = items[i].Value;
+                double value = items[i].Value;
                 // Maps the bucket value into y 255 (lowest) up to 25 (highest), 230 units of
                 // height. E.g. min 10, max 20, value 15 gives 255 - 0.5*230 = 140. When every
                 // bucket has the same value the range is zero and all points are drawn flat at y
                 // 140 to avoid dividing by zero.
-                double y = maxVal > 0 ? 255 - ((valY - minVal) / maxVal * 230) : 140;
+                double y = range > 0 ? 255 - ((value - minVal) / range * 230) : 140;
 
-                points.Add(new PageChartPoint(currentX, y, valY, items[i].Label));
+                points.Add(new PageChartPoint(currentX, y, value, items[i].Label));
             }
             return points;
         }
