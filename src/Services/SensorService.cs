@@ -272,10 +272,9 @@ namespace ElriRia.SensorTerminal.Services
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(json);
                 var root = doc.RootElement;
-                System.Collections.Generic.IEnumerable<System.Text.Json.JsonElement> items;
 
                 // Direct array or wrapped {"data": [...]}
-                items = ExtractArrayFromRoot(root);
+                var items = ExtractArrayFromRoot(root);
 
                 foreach (var item in items)
                 {
@@ -541,12 +540,10 @@ namespace ElriRia.SensorTerminal.Services
                 string payloadJson = System.Text.Json.JsonSerializer.Serialize(payload);
                 // The serialized payload goes as a single form field named "values" in a
                 // form-urlencoded body, not as a JSON body.
-                var content = new System.Net.Http.FormUrlEncodedContent(new[]
+                request.Content = new System.Net.Http.FormUrlEncodedContent(new[]
                 {
                     new KeyValuePair<string, string>("values", payloadJson)
                 });
-
-                request.Content = content;
                 // The response status is not inspected. Failures surface only as a console line
                 // and are never rethrown to the caller.
                 await httpClient.SendAsync(request);

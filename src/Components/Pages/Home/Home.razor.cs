@@ -1035,8 +1035,7 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     private static SparklineData BuildRealSparkline(List<SensorHistoryPoint> histories)
     {
-        int count = histories.Count;
-        var points = ComputeSparklinePoints(histories, count);
+        var points = ComputeSparklinePoints(histories, histories.Count);
         string line = "M " + string.Join(" L ", points.Select(p => FormattableString.Invariant($"{p.x:F1},{p.y:F1}")));
         string fill = line + " L 400,60 L 0,60 Z";
         return new SparklineData(line, fill, points.Last().y);

@@ -793,7 +793,7 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
                 var history = await SensorService.FetchSensorHistoryRangeAsync(SensorId, key, start, end);
                 if (request == historyRequest) metricHistory = history;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any fetch failure is shown as an empty period ("No records") rather than an
                 // error, so min, max and average fall back to the current reading.
@@ -888,14 +888,13 @@ namespace ElriRia.SensorTerminal.Components.Pages.SensorDetail
             }
 
             var timeSeries = AggregateHistoryPoints(histories, daysRange, preset);
-            int count = timeSeries.Count;
-            var points = ComputePageChartPoints(timeSeries, count);
+            var points = ComputePageChartPoints(timeSeries, timeSeries.Count);
 
             string pathData = "M " + string.Join(" L ", points.Select(p => FormattableString.Invariant($"{p.X:F1},{p.Y:F1}")));
             // Closes the line down to the baseline y 255 and back to x 50 so the gradient fills
             // the area under the curve. The line itself runs from x 50 to 880, so these corners
             // line up.
-            string fillPath = pathData + $" L 880,255 L 50,255 Z";
+            string fillPath = pathData + " L 880,255 L 50,255 Z";
             return new PageChartData(pathData, fillPath, points);
         }
 

@@ -246,7 +246,7 @@ public class _SensorNotesTab : ComponentBase
                     builder.AddAttribute(120, "class", "note-delete-btn");
                     // The id is captured now, so the delete still targets the right note even if
                     // the list is reloaded before the tap.
-                    builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(() => HandleDeleteNote(note.Id))));
+                    builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => HandleDeleteNote(note.Id)));
                     builder.AddAttribute(122, "title", "Delete this note");
                     builder.AddAttribute(123, Scope);
                     builder.AddMarkupContent(124, "<span class=\"material-symbols-outlined text-sm\" b-ojctsnezyz>delete</span>\r\n                                        ");
