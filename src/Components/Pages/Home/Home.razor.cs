@@ -47,7 +47,7 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
-        // 1. Inject CSS overrides mapping ThemeService settings to CSS variables
+        // Inject CSS overrides mapping ThemeService settings to CSS variables
         __builder.OpenElement(0, "style");
         __builder.AddMarkupContent(1, "\r\n    :root {\r\n        --custom-card-normal-bg: ");
         __builder.AddContent(2, ThemeService.NormalBackground);
